@@ -1,0 +1,6 @@
+namespace CaldeDor.Services.Clients.WCF
+{
+    internal class NamespaceDoc
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace CaldeDor.Services.Clients.WebAPI
+{
+    public enum RequestMethods
+    {
+        GET,
+        POST,
+        PUT,
+        DELETE,
+        PATCH
+    }
+}
