@@ -4,7 +4,6 @@ using System.Net.Http.Formatting;
 using System.Threading.Tasks;
 using CaldeDor.Ensure;
 using CaldeDor.Extensions;
-using CaldeDor.Helpers;
 
 namespace CaldeDor.Services.Clients.WebAPI
 {

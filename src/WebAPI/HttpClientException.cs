@@ -6,7 +6,6 @@
 using System.Net;
 using System.Net.Http;
 using CaldeDor.Exceptions;
-using CaldeDor.Resources;
 
 namespace CaldeDor.Services.Clients.WebAPI
 {
@@ -26,7 +25,7 @@ namespace CaldeDor.Services.Clients.WebAPI
 
     public HttpClientException(HttpResponseMessage response)
     {
-        Ensure.NotNull(response, "response");
+        Ensure.Argument.NotNull(response, "response");
 
         this.Response = response;
         this.Content = response.Content != null ? response.Content.ReadAsStringAsync().Result : string.Empty;

@@ -17,7 +17,6 @@ using CaldeDor.Exceptions;
 
 namespace CaldeDor.Services.Clients.WebAPI
 {
-  using CaldeDor.Resources;
 
   [Obsolete("Use HttpClientBase.")]
   public abstract class JsonClientBase : IDisposable
