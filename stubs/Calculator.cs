@@ -27,7 +27,7 @@ namespace Stubs
         int Divide(int a, int b);
     }
 
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, IncludeExceptionDetailInFaults = true)]
     public class Calculator : ICalculator
     {
         private int _total;

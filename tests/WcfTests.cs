@@ -62,7 +62,7 @@ namespace CaldeDor.Services.Clients.Tests
             var cancelled = new CancellationTokenSource();
             cancelled.Cancel();
 
-            Assert.Throws<FaultException>(() => client.Call(c => c.Divide(1, 0)));
+            Assert.ThrowsAny<FaultException>(() => client.Call(c => c.Divide(1, 0)));
             Assert.Throws<EndpointNotFoundException>(() => closed.Call(c => c.Add(1, 1)));
             Assert.Throws<OperationCanceledException>(() => client.Call((c, token) => { token.ThrowIfCancellationRequested(); return 0; }, cancelled.Token));
 
@@ -84,7 +84,7 @@ namespace CaldeDor.Services.Clients.Tests
 
             client.Handle = false;
 
-            Assert.Throws<FaultException>(() => client.Call(c => c.Divide(1, 0)));
+            Assert.ThrowsAny<FaultException>(() => client.Call(c => c.Divide(1, 0)));
         }
 
         [Fact]
@@ -110,7 +110,7 @@ namespace CaldeDor.Services.Clients.Tests
 
             Assert.Equal(new[] { 1, 2, 3 }, new[] { 1, 2, 3 }.Select(i => cached.Call(c => c.Add(i, 0))));
             Assert.Equal(new[] { 2, 4, 6 }, new[] { 1, 2, 3 }.Select(i => legacy.Call(c => c.Add(i, i))));
-            Assert.Throws<FaultException>(() => cached.Call(c => c.Divide(1, 0)));
+            Assert.ThrowsAny<FaultException>(() => cached.Call(c => c.Divide(1, 0)));
             Assert.Equal(0, legacy.Call(c => c.Divide(1, 0)));
             Assert.Equal(4, cached.Call(c => c.Divide(8, 2)));
         }

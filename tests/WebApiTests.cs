@@ -143,7 +143,7 @@ namespace CaldeDor.Services.Clients.Tests
         }
 
         [Fact]
-        public void HelpersBuildQueryStringsMethodsAndPatchRequests()
+        public async Task HelpersBuildQueryStringsMethodsAndPatchRequests()
         {
             var query = new { Ids = new List<int> { 1, 2 }, When = new DateTime(2020, 1, 2, 3, 4, 5), Name = "a b", Skipped = (string)null };
 
@@ -154,10 +154,10 @@ namespace CaldeDor.Services.Clients.Tests
 
             var client = new ItemsClient(_url);
             var nail = ((IHttpClient)client).Post<Item>("", new Item { Name = "nail" });
-            var patched = ((IHttpClient)client).DoWith(http => http.PatchAsJsonAsync("api/v1/items/" + nail.Id, new { Size = 2 }).Result);
+            var patched = await ((IHttpClient)client).DoWith(http => http.PatchAsJsonAsync("api/v1/items/" + nail.Id, new { Size = 2 }));
 
             Assert.Equal(HttpStatusCode.OK, patched.StatusCode);
-            Assert.Contains("\"Size\":2", patched.Content.ReadAsStringAsync().Result);
+            Assert.Contains("\"Size\":2", await patched.Content.ReadAsStringAsync());
             Assert.Equal("PATCH", client.Recorder.Requests[1].Method.Method);
         }
 
