@@ -27,6 +27,7 @@ namespace Stubs
         int Divide(int a, int b);
     }
 
+    // Under Mono, a fault reaches the client with its reason only when exception detail is included.
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, IncludeExceptionDetailInFaults = true)]
     public class Calculator : ICalculator
     {

@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -90,7 +91,7 @@ namespace Stubs
         /// <summary>
         /// Computes the reply, a JSON token or a text, to one request.
         /// </summary>
-        private object Handle(string method, string path, System.Collections.Specialized.NameValueCollection query, string body, out int status)
+        private object Handle(string method, string path, NameValueCollection query, string body, out int status)
         {
             var segments = path.Trim('/').Split('/');
             if (segments.Length < 3 || segments.Length > 4 || segments[0] != "api")
@@ -170,7 +171,7 @@ namespace Stubs
         /// <summary>
         /// True when the item has every pair of the query; a comma list matches any of its values.
         /// </summary>
-        private static bool Matches(JObject item, System.Collections.Specialized.NameValueCollection query)
+        private static bool Matches(JObject item, NameValueCollection query)
         {
             return query.AllKeys.Where(key => key != null).All(key =>
             {

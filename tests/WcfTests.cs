@@ -46,7 +46,7 @@ namespace CaldeDor.Services.Clients.Tests
             Assert.Equal(First, fromConfig.Configuration.Address.Uri);
             Assert.Equal(5, fromConfig.Call(c => c.Add(2, 3)));
             Assert.Equal(7, await fromBinding.CallAsync(c => c.Add(3, 4)));
-            Assert.Equal(1048576, ((BasicHttpBinding)fromName.Configuration.Binding).MaxReceivedMessageSize);
+            Assert.All(new[] { fromConfig, fromName }, c => Assert.Equal(1048576, ((BasicHttpBinding)c.Configuration.Binding).MaxReceivedMessageSize));
             Assert.Equal(3, fromName.Call((c, token) => c.Divide(9, 3), new CancellationTokenSource().Token));
             fromName.Run(c => total = c.Add(1, 1));
 

@@ -17,7 +17,6 @@ using CaldeDor.Exceptions;
 
 namespace CaldeDor.Services.Clients.WebAPI
 {
-
   [Obsolete("Use HttpClientBase.")]
   public abstract class JsonClientBase : IDisposable
   {
