@@ -55,7 +55,7 @@ namespace CaldeDor.Services.Clients.Tests
         }
 
         [Fact]
-        public void PerCallClientAbortsAndRethrowsFaultsClosedPortsAndCancellation()
+        public async Task PerCallClientAbortsAndRethrowsFaultsClosedPortsAndCancellation()
         {
             var client = new CalculatorClient();
             var closed = new CalculatorClient(ClosedPort, new BasicHttpBinding());
@@ -65,13 +65,15 @@ namespace CaldeDor.Services.Clients.Tests
             Assert.ThrowsAny<FaultException>(() => client.Call(c => c.Divide(1, 0)));
             Assert.Throws<EndpointNotFoundException>(() => closed.Call(c => c.Add(1, 1)));
             Assert.Throws<OperationCanceledException>(() => client.Call((c, token) => { token.ThrowIfCancellationRequested(); return 0; }, cancelled.Token));
+            await Assert.ThrowsAnyAsync<FaultException>(() => client.RunAsync(c => c.Divide(1, 0)));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.RunAsync((c, token) => { }, cancelled.Token));
 
-            Assert.Equal(new[] { "created", "aborted", "created", "aborted" }, client.Events);
+            Assert.Equal(new[] { "created", "aborted", "created", "aborted", "created", "aborted" }, client.Events);
             Assert.Equal(new[] { "created", "aborted" }, closed.Events);
         }
 
         [Fact]
-        public void LegacyClientSwallowsChannelExceptionsUntilToldNotTo()
+        public async Task LegacyClientSwallowsChannelExceptionsUntilToldNotTo()
         {
             var client = new LegacyCalculatorClient();
             var cancelled = new CancellationTokenSource();
@@ -81,6 +83,8 @@ namespace CaldeDor.Services.Clients.Tests
             Assert.Equal(0, client.Call(c => c.Divide(1, 0)));
             Assert.Equal(0, new LegacyCalculatorClient(ClosedPort, "unknown", "basicHttpBinding").Call(c => c.Add(1, 1)));
             Assert.Equal(0, client.Call((c, token) => { token.ThrowIfCancellationRequested(); return 1; }, cancelled.Token));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => client.RunAsync(c => { throw new InvalidOperationException(); }));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.RunAsync((c, token) => { }, cancelled.Token));
 
             client.Handle = false;
 
@@ -103,16 +107,24 @@ namespace CaldeDor.Services.Clients.Tests
         }
 
         [Fact]
-        public void CachedClientsAnswerOverSeveralCalls()
+        public async Task CachedClientsAnswerOverSeveralCalls()
         {
             var cached = new CachedCalculatorClient();
             var legacy = new LegacyCachedCalculatorClient();
+            var invoker = new WcfServiceInvoker();
+            var faults = 0;
+            invoker.CommunicationException += (sender, exception) => faults++;
 
             Assert.Equal(new[] { 1, 2, 3 }, new[] { 1, 2, 3 }.Select(i => cached.Call(c => c.Add(i, 0))));
             Assert.Equal(new[] { 2, 4, 6 }, new[] { 1, 2, 3 }.Select(i => legacy.Call(c => c.Add(i, i))));
             Assert.ThrowsAny<FaultException>(() => cached.Call(c => c.Divide(1, 0)));
             Assert.Equal(0, legacy.Call(c => c.Divide(1, 0)));
             Assert.Equal(4, cached.Call(c => c.Divide(8, 2)));
+            await Assert.ThrowsAnyAsync<FaultException>(() => cached.RunAsync(c => c.Divide(1, 0)));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => legacy.RunAsync(c => { c.Add(1, 1); throw new InvalidOperationException(); }));
+            invoker.InvokeService<ICalculator>(c => c.Divide(1, 0));
+            Assert.Equal(0, invoker.InvokeService<ICalculator, int>(c => c.Divide(1, 0)));
+            Assert.Equal(2, faults);
         }
 
         [Fact]
@@ -151,6 +163,10 @@ namespace CaldeDor.Services.Clients.Tests
 
         public void Run(Action<ICalculator> action) { RunAction(action); }
 
+        public Task RunAsync(Action<ICalculator> action) { return RunActionAsync(action); }
+
+        public Task RunAsync(Action<ICalculator, CancellationToken> action, CancellationToken token) { return RunActionAsync(action, token); }
+
         protected override void OnCreatedChannelFactory(ChannelFactory<ICalculator> channelFactory) { Events.Add("created"); }
 
         protected override void OnClosedChannelFactory(ChannelFactory<ICalculator> channelFactory) { Events.Add("closed"); }
@@ -173,6 +189,10 @@ namespace CaldeDor.Services.Clients.Tests
         public TResult Call<TResult>(Func<ICalculator, TResult> func) { return RunFunction(func); }
 
         public TResult Call<TResult>(Func<ICalculator, CancellationToken, TResult> func, CancellationToken token) { return RunFunction(func, token); }
+
+        public Task RunAsync(Action<ICalculator> action) { return RunActionAsync(action); }
+
+        public Task RunAsync(Action<ICalculator, CancellationToken> action, CancellationToken token) { return RunActionAsync(action, token); }
     }
 
     /// <summary>
@@ -197,10 +217,14 @@ namespace CaldeDor.Services.Clients.Tests
     public class CachedCalculatorClient : CommunicationCachedClientBase<ICalculator>
     {
         public TResult Call<TResult>(Func<ICalculator, TResult> func) { return RunFunction(func); }
+
+        public Task RunAsync(Action<ICalculator> action) { return RunActionAsync(action); }
     }
 
     public class LegacyCachedCalculatorClient : BaseCachedClient<ICalculator>
     {
         public TResult Call<TResult>(Func<ICalculator, TResult> func) { return RunFunction(func); }
+
+        public Task RunAsync(Action<ICalculator> action) { return RunActionAsync(action); }
     }
 }

@@ -103,11 +103,11 @@ namespace CaldeDor.Services.Clients.Tests
             Assert.Equal(new[] { a.Id, b.Id }, both.Select(i => i.Id));
             Assert.Equal(new[]
             {
-                "POST /api/v1/items/ {\"Id\":0,\"Name\":\"query-a\",\"Size\":0}",
-                "POST /api/v1/items/ {\"Id\":0,\"Name\":\"query-b\",\"Size\":0}",
+                "POST /api/v1/items {\"Id\":0,\"Name\":\"query-a\",\"Size\":0}",
+                "POST /api/v1/items {\"Id\":0,\"Name\":\"query-b\",\"Size\":0}",
                 "PATCH /api/v1/items/" + a.Id + " {\"Size\":1}",
-                "GET /api/v1/items/?Name=query-a%2Cquery-b ",
-                "DELETE /api/v1/items/?Name=query-b "
+                "GET /api/v1/items?Name=query-a%2Cquery-b ",
+                "DELETE /api/v1/items?Name=query-b "
             }, client.Recorder.Lines);
             Assert.Equal(new[] { a.Id }, http.Get<List<Item>>("", new { Name = new[] { "query-a", "query-b" } }).Select(i => i.Id));
         }
@@ -148,6 +148,8 @@ namespace CaldeDor.Services.Clients.Tests
             var query = new { Ids = new List<int> { 1, 2 }, When = new DateTime(2020, 1, 2, 3, 4, 5), Name = "a b", Skipped = (string)null };
 
             Assert.Equal("Ids=1%3B2&When=2020-01-02T03%3A04%3A05&Name=a%20b", query.ToQueryString(";"));
+            Assert.Equal("Prices=10%2C20&Days=Monday%2CFriday&Counts=1%2C&Keys=" + Guid.Empty,
+                new { Prices = new List<decimal> { 10m, 20m }, Days = new[] { DayOfWeek.Monday, DayOfWeek.Friday }, Counts = new List<int?> { 1, null }, Keys = new[] { Guid.Empty } }.ToQueryString());
             Assert.Equal(RequestMethods.PATCH, WebApiHelpers.RequestMethod(new HttpMethod("patch")));
             Assert.Equal(RequestMethods.POST, WebApiHelpers.RequestMethod(HttpMethod.Head));
             Assert.Equal("PATCH", WebApiHelpers.Patch.Method);

@@ -16,7 +16,7 @@ namespace CaldeDor.Services.Clients.WCF
             _invoker.InvokeService(action);
         }
 
-        protected async void RunActionAsync(Action<T> action)
+        protected async Task RunActionAsync(Action<T> action)
         {
             await Task.Run(() =>
             {

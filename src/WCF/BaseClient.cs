@@ -116,13 +116,13 @@ namespace CaldeDor.Services.Clients.WCF
             }
         }
         
-        protected async void RunActionAsync(Action<T> action)
+        protected async Task RunActionAsync(Action<T> action)
         {
             Argument.NotNull(action, "action");
             await Task.Run(()=>RunAction(action));
         }
 
-        protected async void RunActionAsync(Action<T, CancellationToken> action, CancellationToken cancellationToken)
+        protected async Task RunActionAsync(Action<T, CancellationToken> action, CancellationToken cancellationToken)
         {
             Argument.NotNull(action, "action");
             await Task.Run(()=>RunAction(action, cancellationToken),cancellationToken);

@@ -96,13 +96,13 @@ namespace CaldeDor.Services.Clients.WCF
             }
         }
 
-        protected async void RunActionAsync(Action<T> action)
+        protected async Task RunActionAsync(Action<T> action)
         {
             Ensure.Argument.NotNull(action, nameof(action));
             await Task.Run(() => RunAction(action));
         }
 
-        protected async void RunActionAsync(Action<T, CancellationToken> action, CancellationToken cancellationToken)
+        protected async Task RunActionAsync(Action<T, CancellationToken> action, CancellationToken cancellationToken)
         {
             Ensure.Argument.NotNull(action, nameof(action));
             await Task.Run(() => RunAction(action, cancellationToken), cancellationToken);

@@ -88,13 +88,15 @@ namespace CaldeDor.Services.Clients.WCF
                 {
                     invokeHandler(proxy);
                 }
-                catch (CommunicationException)
+                catch (CommunicationException ce)
                 {
                     SafeClose(communicationObject);
+                    OnCommunicationException(ce);
                 }
-                catch (TimeoutException)
+                catch (TimeoutException te)
                 {
                     SafeClose(communicationObject);
+                    OnTimeoutException(te);
                 }
                 catch (Exception)
                 {

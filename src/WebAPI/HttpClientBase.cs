@@ -273,8 +273,8 @@ namespace CaldeDor.Services.Clients.WebAPI
                    "/" +
                    Version +
                    "/" +
-                   (Controller.IsNotNullOrTrimEmpty() ? Controller + "/" : "") +
-                   (methodCallString.IsNotNullOrTrimEmpty() ? methodCallString : "").TrimEnd('/');
+                   ((Controller.IsNotNullOrTrimEmpty() ? Controller + "/" : "") +
+                    (methodCallString.IsNotNullOrTrimEmpty() ? methodCallString : "")).TrimEnd('/');
         }
 
         protected virtual T DefaultHandleResponseFunction<T>(HttpResponseMessage response)

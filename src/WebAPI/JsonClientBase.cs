@@ -331,89 +331,97 @@ namespace CaldeDor.Services.Clients.WebAPI
         // Blocks on the send with .Result. The response is disposed as soon as the handler
         // returns, so the handler must copy anything it needs, as HttpClientException does with
         // the body.
-        var response = Client.PostAsJsonAsync(methodUrl, parameters).Result;
-        
-        if (handleResponseAction != null) 
-            handleResponseAction(response);
-        
-        response.Dispose();
+        using (var response = Client.PostAsJsonAsync(methodUrl, parameters).Result)
+        {
+            if (handleResponseAction != null) 
+                handleResponseAction(response);
+        }
     }
 
     private T MakePostRequest<T>(string methodUrl, object parameters, Func<HttpResponseMessage, T> handleResponseFunction, Func<HttpResponseMessage, T> badResponseFunction = null)
     {
-        var response = Client.PostAsJsonAsync(methodUrl, parameters).Result;
-        // The result, from either the caller's function or ReadResponse, is computed before the
-        // response is disposed.
-        var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
-        response.Dispose();
+        using (var response = Client.PostAsJsonAsync(methodUrl, parameters).Result)
+        {
+            // The result, from either the caller's function or ReadResponse, is computed before the
+            // response is disposed.
+            var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
 
-        return result;
+            return result;
+        }
     }
 
     private void MakeGetRequest(string methodUrl, Action<HttpResponseMessage> handleResponseAction = null)
     {
-        var response = Client.GetAsync(methodUrl).Result;
-        if (handleResponseAction != null) handleResponseAction(response);
-        response.Dispose();
+        using (var response = Client.GetAsync(methodUrl).Result)
+        {
+            if (handleResponseAction != null) handleResponseAction(response);
+        }
     }
 
     private T MakeGetRequest<T>(string methodUrl, Func<HttpResponseMessage, T> handleResponseFunction, Func<HttpResponseMessage, T> badResponseFunction = null)
     {
-        var response = Client.GetAsync(methodUrl).Result;
-        var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
-        response.Dispose();
+        using (var response = Client.GetAsync(methodUrl).Result)
+        {
+            var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
 
-        return result;
+            return result;
+        }
     }
 
     private T MakeDeleteRequest<T>(string methodUrl, Func<HttpResponseMessage, T> handleResponseFunction, Func<HttpResponseMessage, T> badResponseFunction = null)
     {
-        var response = Client.DeleteAsync(methodUrl).Result;
-        var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
-        response.Dispose();
+        using (var response = Client.DeleteAsync(methodUrl).Result)
+        {
+            var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
 
-        return result;
+            return result;
+        }
     }
 
     private void MakeDeleteRequest(string methodUrl, Action<HttpResponseMessage> handleResponseAction)
     {
-        var response = Client.DeleteAsync(methodUrl).Result;
-        if (handleResponseAction != null) handleResponseAction(response);
-        response.Dispose();
+        using (var response = Client.DeleteAsync(methodUrl).Result)
+        {
+            if (handleResponseAction != null) handleResponseAction(response);
+        }
     }
 
     private void MakePutRequest(string methodUrl, object parameters, Action<HttpResponseMessage> handleResponseAction)
     {
-        var response = Client.PutAsJsonAsync(methodUrl, parameters).Result;
-        if (handleResponseAction != null) handleResponseAction(response);
-        response.Dispose();
+        using (var response = Client.PutAsJsonAsync(methodUrl, parameters).Result)
+        {
+            if (handleResponseAction != null) handleResponseAction(response);
+        }
     }
 
     private T MakePutRequest<T>(string methodUrl, object parameters, Func<HttpResponseMessage, T> handleResponseFunction, Func<HttpResponseMessage, T> badResponseFunction = null)
     {
-        var response = Client.PutAsJsonAsync(methodUrl, parameters).Result;
-        var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
-        response.Dispose();
+        using (var response = Client.PutAsJsonAsync(methodUrl, parameters).Result)
+        {
+            var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
 
-        return result;
+            return result;
+        }
     }
 
     private void MakePatchRequest(string methodUrl, object parameters, Action<HttpResponseMessage> handleResponseAction)
     {
         // PATCH goes through WebApiExtensions.PatchAsJsonAsync with the body typed as object, so
         // parameters are sent the same way as in the PUT and POST paths.
-        var response = WebApiExtensions.PatchAsJsonAsync<object>(Client, methodUrl, parameters).Result;
-        if (handleResponseAction != null) handleResponseAction(response);
-        response.Dispose();
+        using (var response = WebApiExtensions.PatchAsJsonAsync<object>(Client, methodUrl, parameters).Result)
+        {
+            if (handleResponseAction != null) handleResponseAction(response);
+        }
     }
 
     private T MakePatchRequest<T>(string methodUrl, object parameters, Func<HttpResponseMessage, T> handleResponseFunction, Func<HttpResponseMessage, T> badResponseFunction = null)
     {
-        var response = WebApiExtensions.PatchAsJsonAsync<object>(Client, methodUrl, parameters).Result;
-        var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
-        response.Dispose();
+        using (var response = WebApiExtensions.PatchAsJsonAsync<object>(Client, methodUrl, parameters).Result)
+        {
+            var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
 
-        return result;
+            return result;
+        }
     }
 
     #endregion

@@ -42,7 +42,7 @@ namespace CaldeDor.Services.Clients.WebAPI
                                       type.GetGenericArguments()[0] :
                                       type.GetElementType();
 
-                if (elementType.IsPrimitive || elementType == typeof(string))
+                if (elementType == null || elementType.IsValueType || elementType == typeof(string))
                 {
                     var arrayValue = values[key] as IEnumerable;
                     values[key] = string.Join(separator, arrayValue.Cast<object>());
