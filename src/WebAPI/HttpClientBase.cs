@@ -16,8 +16,8 @@ namespace CaldeDor.Services.Clients.WebAPI
 
         protected abstract string Version { get; }
 
-        protected IHttpClient HttpClient { get { return (IHttpClient) this; } }
-        protected IHttpAsyncClient HttpAsyncClient { get { return (IHttpAsyncClient)this; } }
+        protected IHttpClient HttpClient { get { return this; } }
+        protected IHttpAsyncClient HttpAsyncClient { get { return this; } }
 
         protected virtual HttpMessageHandler MessageHandler { get { return new HttpClientHandler(); } }
 
