@@ -344,9 +344,7 @@ namespace CaldeDor.Services.Clients.WebAPI
         {
             // The result, from either the caller's function or ReadResponse, is computed before the
             // response is disposed.
-            var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
-
-            return result;
+            return handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
         }
     }
 
@@ -362,9 +360,7 @@ namespace CaldeDor.Services.Clients.WebAPI
     {
         using (var response = Client.GetAsync(methodUrl).Result)
         {
-            var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
-
-            return result;
+            return handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
         }
     }
 
@@ -372,9 +368,7 @@ namespace CaldeDor.Services.Clients.WebAPI
     {
         using (var response = Client.DeleteAsync(methodUrl).Result)
         {
-            var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
-
-            return result;
+            return handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
         }
     }
 
@@ -398,9 +392,7 @@ namespace CaldeDor.Services.Clients.WebAPI
     {
         using (var response = Client.PutAsJsonAsync(methodUrl, parameters).Result)
         {
-            var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
-
-            return result;
+            return handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
         }
     }
 
@@ -418,9 +410,7 @@ namespace CaldeDor.Services.Clients.WebAPI
     {
         using (var response = WebApiExtensions.PatchAsJsonAsync<object>(Client, methodUrl, parameters).Result)
         {
-            var result = handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
-
-            return result;
+            return handleResponseFunction != null ? handleResponseFunction(response) : ReadResponse(response, badResponseFunction);
         }
     }
 
