@@ -63,17 +63,16 @@ namespace CaldeDor.Services.Clients.WCF
             var taskRequests = new Dictionary<ClientChannelConfiguration, Task<TResult>>();
             foreach (var configuration in Channels)
             {
-                var configuration1 = configuration;
                 var taskRequest = Task.Factory.StartNew(() =>
                 {
                     var result = default(TResult);
                     ChannelFactory<T> channelFactory = null;
                     try
                     {
-                        channelFactory = ServiceFactory.CreateChannel<T>(configuration1);
+                        channelFactory = ServiceFactory.CreateChannel<T>(configuration);
                         OnCreatedChannelFactory(channelFactory);
                         channelFactory.Open();
-                        result = func(configuration1, channelFactory.CreateChannel());
+                        result = func(configuration, channelFactory.CreateChannel());
                         channelFactory.Close();
                         OnClosedChannelFactory(channelFactory);
                     }
